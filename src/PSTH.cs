@@ -327,7 +327,7 @@ namespace Branelor.NeuroTools
                     else if("TriggerTimeStamps" == reader.Name)
                     {
                         var timeCount = int.Parse(reader.GetAttribute("Count"));
-                        var timeStamps = reader.GetAttribute("TimeStamps").Split(',');
+                        var timeStamps = reader.GetAttribute("TimeStamps").Split(',', StringSplitOptions.RemoveEmptyEntries);
                         // A mismatched count means a damaged list, so reading stops.
                         if(timeCount != timeStamps.Length) throw new FieldAccessException("Error reading TriggerTimeStamps");
                         foreach(var ts in timeStamps)

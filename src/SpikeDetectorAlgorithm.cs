@@ -294,7 +294,7 @@ namespace Branelor.NeuroTools
 
         RingBuffer<int> buffer;
         double channelDataBaselineMean;
-        double channelDataBaselineStdDev;
+        double channelDataBaselineStdDev = double.MaxValue;
         long currentFrom = -1;
         List<long> unprocessedTimeStamps = new List<long>();
         int thresholdUpwards;
@@ -335,7 +335,7 @@ namespace Branelor.NeuroTools
                 firstTimeStamp = -1;
                 estimateThresholds = true;
                 channelDataBaselineMean = 0;
-                channelDataBaselineStdDev = 0;
+                channelDataBaselineStdDev = double.MaxValue;
             }
         }
 

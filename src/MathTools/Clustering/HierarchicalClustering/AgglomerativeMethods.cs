@@ -1,0 +1,7 @@
+namespace Branelor.MathTools.Clustering.HierarchicalClustering
+{
+    public enum AgglomerativeMethods
+    {
+        Ward
+    }
+}
