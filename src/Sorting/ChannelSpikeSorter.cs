@@ -103,6 +103,9 @@ namespace Branelor.NeuroTools.Sorting
         public override List<Spike> Sort(int maximalNumberOfUnits)
         {
             Dictionary<int, MathNet.Numerics.Statistics.RunningStatistics[]> rSpikeAvg = new Dictionary<int, MathNet.Numerics.Statistics.RunningStatistics[]>();
+            // A new sort starts from no units, so that every label gets its running means below.
+            units.Clear();
+            unitTemplates.Clear();
 
             // Rows are spikes and columns are samples. All cutouts are assumed to have the length
             // of the first, and an empty list fails at index 0.
