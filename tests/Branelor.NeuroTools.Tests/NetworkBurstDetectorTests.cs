@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
+using Branelor.MathTools.PeakDetection;
+using MathNet.Numerics.LinearAlgebra;
 using Xunit;
 
 namespace Branelor.NeuroTools.Tests
@@ -129,6 +131,16 @@ namespace Branelor.NeuroTools.Tests
             detector.SpikeCountMode = NetworkBurstDetectorAlgorithm.enSpikeCountMode.NoSpikesExtracted;
             detector.Detect(First());
             Assert.Equal(2, requests.Count);
+        }
+
+        [Fact]
+        public void PeaksAreFoundAsScipyFindsThem()
+        {
+            // Flat tops at 1..3 and 7..8, a sharp peak at 5, a rising last sample.
+            var data = Vector<double>.Build.DenseOfArray(new double[] { 0, 2, 2, 2, 1, 5, 0, 3, 3, 0, 4 });
+
+            Assert.Equal(new long[] { 2, 5, 7 }, new FindPeaksPython { MinPeakDistance = 0.5 }.FindPeaks(data).Select(p => p.TimeStamp));
+            Assert.Equal(new long[] { 20, 50 }, new FindPeaksPython { MinPeakHeight = 2, MinPeakDistance = 3, Tick = 10 }.FindPeaks(data).Select(p => p.TimeStamp));
         }
     }
 }

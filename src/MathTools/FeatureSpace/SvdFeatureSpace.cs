@@ -24,7 +24,7 @@ namespace Branelor.MathTools.FeatureSpace
 
         public void CalcFeatureSpace()
         {
-            means = Vector<double>.Build.Dense(data.ColumnCount, j => data.Column(j).Sum() / data.RowCount);
+            means = data.ColumnSums() / data.RowCount;
             centred = data.MapIndexed((i, j, value) => value - means[j]);
             axes = centred.Svd(true).VT.Transpose();
         }
