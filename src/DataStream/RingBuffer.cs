@@ -10,8 +10,6 @@ namespace Branelor.DataStream
     {
         public event EventHandler<NewDataEventArgs> EvtNewData;
 
-        private readonly object syncLock = new object();
-
         // Oldest chunk first.
         private readonly List<DataChunk<T>> chunks = new List<DataChunk<T>>();
 
@@ -27,31 +25,22 @@ namespace Branelor.DataStream
 
         public void Reset()
         {
-            lock (syncLock)
-            {
-                chunks.Clear();
-            }
+            chunks.Clear();
         }
 
         public void Reset(int size, long tick)
         {
-            lock (syncLock)
-            {
-                chunks.Clear();
-                Size = size;
-                this.tick = tick;
-            }
+            chunks.Clear();
+            Size = size;
+            this.tick = tick;
         }
 
         public void Write(DataChunk<T> chunk)
         {
-            lock (syncLock)
+            chunks.Add(chunk);
+            while (chunks.Count > Size)
             {
-                chunks.Add(chunk);
-                while (chunks.Count > Size)
-                {
-                    chunks.RemoveAt(0);
-                }
+                chunks.RemoveAt(0);
             }
 
             EvtNewData?.Invoke(this, new NewDataEventArgs(chunk.TimeStamp + (chunk.Data.Length - 1) * tick));
@@ -59,18 +48,12 @@ namespace Branelor.DataStream
 
         public DataChunk<T> GetCurrentChunk()
         {
-            lock (syncLock)
-            {
-                return chunks.Count > 0 ? chunks[chunks.Count - 1] : null;
-            }
+            return chunks.Count > 0 ? chunks[chunks.Count - 1] : null;
         }
 
         public DataChunk<T> GetPreviousChunk()
         {
-            lock (syncLock)
-            {
-                return chunks.Count > 1 ? chunks[chunks.Count - 2] : null;
-            }
+            return chunks.Count > 1 ? chunks[chunks.Count - 2] : null;
         }
 
         /// <summary>
@@ -79,21 +62,18 @@ namespace Branelor.DataStream
         /// </summary>
         public T[] Read(long from, long to)
         {
-            lock (syncLock)
+            var result = new T[(to - from) / tick];
+            for (int i = 0; i < result.Length; i++)
             {
-                var result = new T[(to - from) / tick];
-                for (int i = 0; i < result.Length; i++)
+                long time = from + i * tick;
+                var chunk = chunks.FindLast(c => c.TimeStamp <= time && time < c.TimeStamp + c.Data.Length * tick);
+                if (chunk == null)
                 {
-                    long time = from + i * tick;
-                    var chunk = chunks.FindLast(c => c.TimeStamp <= time && time < c.TimeStamp + c.Data.Length * tick);
-                    if (chunk == null)
-                    {
-                        throw new IndexOutOfRangeException($"The sample at {time} is not held in the buffer.");
-                    }
-                    result[i] = chunk.Data[(time - chunk.TimeStamp) / tick];
+                    throw new IndexOutOfRangeException($"The sample at {time} is not held in the buffer.");
                 }
-                return result;
+                result[i] = chunk.Data[(time - chunk.TimeStamp) / tick];
             }
+            return result;
         }
 
         public class NewDataEventArgs : EventArgs

@@ -51,7 +51,7 @@ namespace Branelor.MathTools.Clustering
                     changed |= nearest != labels[i];
                     labels[i] = nearest;
                 }
-                if (!changed && iteration > 0)
+                if (!changed)
                 {
                     break;
                 }
