@@ -63,9 +63,11 @@ namespace Branelor.DataStream
         public T[] Read(long from, long to)
         {
             var result = new T[(to - from) / tick];
+            // The first sample at or after 'from' on the sample grid of the held chunks.
+            long start = chunks.Count == 0 ? from : from + ((chunks[0].TimeStamp - from) % tick + tick) % tick;
             for (int i = 0; i < result.Length; i++)
             {
-                long time = from + i * tick;
+                long time = start + i * tick;
                 var chunk = chunks.FindLast(c => c.TimeStamp <= time && time < c.TimeStamp + c.Data.Length * tick);
                 if (chunk == null)
                 {

@@ -59,6 +59,34 @@ namespace Branelor.NeuroTools.Tests
         }
 
         [Fact]
+        public void CutoutStartsAtFirstSampleInsidePreTriggerWhenTickDoesNotDivideIt()
+        {
+            var detector = new SpikeDetectorAlgorithm(1)
+            {
+                Tick = 33,
+                ConversionFactor = 1,
+                RisingThreshold = true,
+                RisingThresholdValue = 500,
+                PreTrigger = 1000,
+                PostTrigger = 2000,
+            };
+            detector.SetThresholdEstimationEnabled(false);
+            var spikes = new List<Spike>();
+            detector.EvtSpikes += (s, e) => spikes.AddRange(e.Spikes);
+
+            // Each sample holds its own index, so the cutout shows which samples were taken.
+            var data = Enumerable.Range(0, 400).ToArray();
+            data[200] = 1000;
+            detector.AddRawData(new DataChunk<int>(0, data.Take(200).ToArray()));
+            detector.AddRawData(new DataChunk<int>(200 * 33, data.Skip(200).ToArray()));
+
+            var spike = Assert.Single(spikes);
+            Assert.Equal(200L * 33, spike.Timestamp);
+            Assert.Equal(Enumerable.Range(170, 91).Select(i => i == 200 ? 1000 : i), spike.Cutout);
+            Assert.Equal(1000 / 33, System.Array.IndexOf(spike.Cutout, 1000));
+        }
+
+        [Fact]
         public void NewDetectorEstimatesThresholdsFromQuietestBaselineWindow()
         {
             var detector = new SpikeDetectorAlgorithm(1)
