@@ -135,13 +135,16 @@ namespace Branelor.NeuroTools
         /// </summary>
         public void Flush()
         {
-            if(IsValidBurst(currentBurst) && !currentBurst.Finished)
+            lock(settingsLock)
             {
-                currentBurst.Finished = true;
-                SignalBurstEnd(currentBurst);
-            }
+                if(IsValidBurst(currentBurst) && !currentBurst.Finished)
+                {
+                    currentBurst.Finished = true;
+                    SignalBurstEnd(currentBurst);
+                }
 
-            Reset();
+                Reset();
+            }
         }
 
         /// <summary>

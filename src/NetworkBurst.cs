@@ -118,8 +118,8 @@ namespace Branelor.NeuroTools
 						} else {
 							// Spikes beyond the first per channel, divided by active
 							// channel-seconds; e.g. SpikeCount 20, spikeSum 5, spikeActivitySum
-							// 500000 gives 16 / 0.5 = 32 Hz, never below 0.
-							rtrn = Math.Max(0, (SpikeCount - spikeSum + 1) / (spikeActivitySum * 1e-6));
+							// 500000 gives 15 / 0.5 = 30 Hz, never below 0.
+							rtrn = Math.Max(0, (SpikeCount - spikeSum) / (spikeActivitySum * 1e-6));
 						}
 					}
 					break;

@@ -566,8 +566,8 @@ namespace Branelor.NeuroTools
                         else if (SlopeDetection == enSlopeDetectionType.SlopeStdDev)
                         {
                             // In standard-deviation mode, the minimum slope height comes from the
-                            // baseline rather than from a fixed amplitude.
-                            slopeAmplitudeThreshold = (int)Math.Round(channelDataBaselineMean + (double)MinSlopeStdDev * channelDataBaselineStdDev);
+                            // baseline's deviation rather than from a fixed amplitude.
+                            slopeAmplitudeThreshold = (int)Math.Round((double)MinSlopeStdDev * channelDataBaselineStdDev);
                         }
                     }
 

@@ -58,10 +58,10 @@ namespace Branelor.NeuroTools.Sorting
         public override List<Spike> Sort(int maximalNumberOfUnits = int.MaxValue)
         {
             var runningStatistics = new Dictionary<int, RunningStatistics[]>();
-            foreach (var k in Units.Keys)
+            foreach (var k in Units.Keys.Where(k => Units[k].Count > 0))
             {
-                // The template length comes from each unit's first spike; First throws if a unit's
-                // list is empty.
+                // The template length comes from each unit's first spike; a unit with no spikes
+                // gets no template.
                 runningStatistics[k] = new RunningStatistics[Units[k].First().Cutout.Length];
                 for (var l = 0; l < runningStatistics[k].Length; l++)
                 {
@@ -85,7 +85,7 @@ namespace Branelor.NeuroTools.Sorting
                 }
             }
 
-            foreach (var k in unitTemplates.Keys)
+            foreach (var k in runningStatistics.Keys)
             {
                 for (int i = 0; i < unitTemplates[k].Length; i++)
                 {

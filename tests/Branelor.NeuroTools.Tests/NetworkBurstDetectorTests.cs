@@ -109,10 +109,11 @@ namespace Branelor.NeuroTools.Tests
         {
             var detector = new NetworkBurstDetectorAlgorithm(4);
             var requests = new List<NetworkBurstDetectorAlgorithm.SpikeCountRequestEventArgs>();
+            var count = 60;
             detector.EvtRequestSpikeCount += (s, e) =>
             {
                 requests.Add(e);
-                e.SetSpikeCountCallback(60, 6);
+                e.SetSpikeCountCallback(count, 6);
             };
 
             var all = detector.Detect(First())[0];
@@ -126,11 +127,14 @@ namespace Branelor.NeuroTools.Tests
             Assert.Equal(11, requests[1].Participating.Count);
             Assert.Equal(NetworkBurstDetectorAlgorithm.enSpikeCountMode.SpikesInParticipatingBursts, participating.SpikeCountMode);
             // 6 first spikes of the channels; 0.333 channel-seconds of activity.
-            Assert.Equal((60 - 6 + 1) / 0.333, participating.SpikeFrequency, 6);
+            Assert.Equal((60 - 6) / 0.333, participating.SpikeFrequency, 6);
+            // One spike per channel leaves no spikes beyond the first.
+            count = 6;
+            Assert.Equal(0, detector.Detect(First())[0].SpikeFrequency);
 
             detector.SpikeCountMode = NetworkBurstDetectorAlgorithm.enSpikeCountMode.NoSpikesExtracted;
             detector.Detect(First());
-            Assert.Equal(2, requests.Count);
+            Assert.Equal(3, requests.Count);
         }
 
         [Fact]

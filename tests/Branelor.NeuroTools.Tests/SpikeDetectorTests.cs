@@ -151,5 +151,33 @@ namespace Branelor.NeuroTools.Tests
             // Reported once the sample maxSlopeRiseSamples after the rise start is back below it + amplitude.
             Assert.Equal(new long[] { 800 }, timeStamps);
         }
+
+        [Fact]
+        public void SlopeStdDevThresholdIgnoresBaselineOffset()
+        {
+            var detector = new SpikeDetectorAlgorithm(1)
+            {
+                Tick = 100,
+                ConversionFactor = 1,
+                DetectionType = SpikeDetectorAlgorithm.enDetectionType.Slope,
+                SlopeDetection = SpikeDetectorAlgorithm.enSlopeDetectionType.SlopeStdDev,
+                MinSlopeStdDev = 5,
+                MinSlopeRiseTime = 100,
+                MaxSlopeRiseTime = 300,
+                MeasureTime = 1000,
+                BaselineRepetitions = 1,
+            };
+            var timeStamps = new List<long>();
+            detector.EvtSpikeTimeStamps += (s, e) => timeStamps.AddRange(e.TimeStamps);
+
+            // A baseline of 1000 ± 5, then a rise of about 100 in one tick at index 6.
+            var baseline = Enumerable.Range(0, 10).Select(i => i % 2 == 0 ? 995 : 1005).ToArray();
+            detector.AddRawData(new DataChunk<int>(0, baseline));
+            baseline[6] = 1100;
+            detector.AddRawData(new DataChunk<int>(1000, baseline));
+
+            // The threshold is 5 deviations of a rise, about 26, whatever the baseline's level.
+            Assert.Equal(new long[] { 1800 }, timeStamps);
+        }
     }
 }

@@ -75,6 +75,7 @@ namespace Branelor.NeuroTools.Tests
             var second = Spikes(2, 4, random);
             sorter.AddSpikeListForUnit(4, first);
             sorter.AddSpikeListForUnit(7, second);
+            sorter.AddSpikeListForUnit(5, new List<Spike>());
             Assert.Equal(-1, sorter.GetUnit(Noisy(0, random)));
 
             sorter.Sort();
