@@ -366,8 +366,8 @@ namespace Branelor.NeuroTools
 
         private void OnBufferEvtNewData(object sender, RingBuffer<int>.NewDataEventArgs e)
         {
-            System.Collections.Generic.List<long> timestamps;
-            System.Collections.Generic.List<Spike> Spikes;
+            List<long> timestamps;
+            List<Spike> spikes;
 
             // Detection must finish before cutouts are taken, because ExtractCutouts consumes the
             // timestamps just added. Detections too close to the end of the chunk stay pending for
@@ -376,7 +376,7 @@ namespace Branelor.NeuroTools
             {
                 timestamps = DetectSpikes();
                 unprocessedTimeStamps.AddRange(timestamps);
-                Spikes = ExtractCutouts();
+                spikes = ExtractCutouts();
             }
 
             if (EvtSpikeTimeStamps != null)
@@ -387,7 +387,7 @@ namespace Branelor.NeuroTools
             }
             if (EvtSpikes != null)
             {
-                EvtSpikes(this, new SpikeEventArgs(ID, Spikes));
+                EvtSpikes(this, new SpikeEventArgs(ID, spikes));
             }
 
             // firstPacket is cleared only after the first chunk has been processed. DetectSlope
@@ -404,10 +404,9 @@ namespace Branelor.NeuroTools
         /// </summary>
         public void AddRawData(DataChunk<int> dataChunk)
         {
-            System.Collections.Generic.IList<int> data;
-            long timeStamp;
-            currentFrom = timeStamp = dataChunk.TimeStamp;
-            data = dataChunk.Data;
+            long timeStamp = dataChunk.TimeStamp;
+            IList<int> data = dataChunk.Data;
+            currentFrom = timeStamp;
 
             // The baseline window starts at the first chunk's timestamp.
             if (firstPacket && firstTimeStamp == -1)
@@ -529,10 +528,10 @@ namespace Branelor.NeuroTools
             }
         }
 
-        System.Collections.Generic.List<long> DetectSpikes()
+        List<long> DetectSpikes()
         {
             int slopeAmplitudeThreshold = 0;
-            System.Collections.Generic.List<long> spikeTimes = new System.Collections.Generic.List<long>();
+            List<long> spikeTimes = new List<long>();
             DataChunk<int> currentChunk = buffer.GetCurrentChunk();
 
             if (currentChunk != null)
@@ -770,9 +769,9 @@ namespace Branelor.NeuroTools
             return false;
         }
 
-        System.Collections.Generic.List<Spike> ExtractCutouts()
+        List<Spike> ExtractCutouts()
         {
-            System.Collections.Generic.List<Spike> spikeCutouts = new System.Collections.Generic.List<Spike>();
+            List<Spike> spikeCutouts = new List<Spike>();
 
             DataChunk<int> currentChunk = this.buffer.GetCurrentChunk();
 
@@ -791,14 +790,14 @@ namespace Branelor.NeuroTools
 
                         if (spikeCutout != null)
                         {
-                            Spike spikeCutout1s = new Spike();
-                            spikeCutout1s.Cutout = spikeCutout;
-                            spikeCutout1s.Timestamp = timestamp;
-                            spikeCutout1s.PreInterval = this.PreTrigger;
-                            spikeCutout1s.PostInterval = this.PostTrigger;
-                            spikeCutout1s.UnitID = 0;
+                            Spike spike = new Spike();
+                            spike.Cutout = spikeCutout;
+                            spike.Timestamp = timestamp;
+                            spike.PreInterval = this.PreTrigger;
+                            spike.PostInterval = this.PostTrigger;
+                            spike.UnitID = 0;
 
-                            spikeCutouts.Add(spikeCutout1s);
+                            spikeCutouts.Add(spike);
                         }
                     }
                     catch (IndexOutOfRangeException)
@@ -996,7 +995,7 @@ namespace Branelor.NeuroTools
             }
         }
 
-        public void Set(System.Collections.Generic.List<double> values)
+        public void Set(List<double> values)
         {
             mk = 0;
 
