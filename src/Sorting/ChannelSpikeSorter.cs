@@ -24,12 +24,12 @@ namespace Branelor.NeuroTools.Sorting
         /// </summary>
         int EstimateNumberOfUnits(Matrix<double> data, int maximalNumberOfUnits, Func<ClusterIndices, int, int> combineIndices)
         {
-            var beale_duda_ph2_clusNum = ClusterCountOptimization.FindOptimalClusteringCombinedIndices(data, BealeDudaIndices.All, AgglomerativeMethods.Ward, 0.1, 3.2);
+            var bealeDudaPseudot2ClusterCounts = ClusterCountOptimization.FindOptimalClusteringCombinedIndices(data, BealeDudaIndices.All, AgglomerativeMethods.Ward, 0.1, 3.2);
             ClusterIndices indices = new ClusterIndices()
             {
-                Beale = beale_duda_ph2_clusNum[BealeDudaIndices.Beale],
-                DudaHart = beale_duda_ph2_clusNum[BealeDudaIndices.DudaHart],
-                Pseudot2 = beale_duda_ph2_clusNum[BealeDudaIndices.Pseudot2],
+                Beale = bealeDudaPseudot2ClusterCounts[BealeDudaIndices.Beale],
+                DudaHart = bealeDudaPseudot2ClusterCounts[BealeDudaIndices.DudaHart],
+                Pseudot2 = bealeDudaPseudot2ClusterCounts[BealeDudaIndices.Pseudot2],
                 CalinskiHarabasz = ClusterCountOptimization.FindOptimalClusteringCH(maximalNumberOfUnits, data).Clusters.Count,
                 Hartigan = ClusterCountOptimization.FindOptimalClusteringHartigan(maximalNumberOfUnits, data)
             };
@@ -102,14 +102,14 @@ namespace Branelor.NeuroTools.Sorting
 
         public override List<Spike> Sort(int maximalNumberOfUnits)
         {
-            Dictionary<int, MathNet.Numerics.Statistics.RunningStatistics[]> rSpikeAvg = new Dictionary<int, MathNet.Numerics.Statistics.RunningStatistics[]>();
+            Dictionary<int, RunningStatistics[]> rSpikeAvg = new Dictionary<int, RunningStatistics[]>();
             // A new sort starts from no units, so that every label gets its running means below.
             units.Clear();
             unitTemplates.Clear();
 
             // Rows are spikes and columns are samples. All cutouts are assumed to have the length
             // of the first, and an empty list fails at index 0.
-            Matrix<double> sortMatrix = Matrix<double>.Build.Dense(spikeCutouts.Count, spikeCutouts[0].Cutout.Length, (x, y) => (double)spikeCutouts[x].Cutout[y]);
+            Matrix<double> sortMatrix = Matrix<double>.Build.Dense(spikeCutouts.Count, spikeCutouts[0].Cutout.Length, (x, y) => spikeCutouts[x].Cutout[y]);
 
             base.FeatureSpace.AddDataMatrix(sortMatrix);
 
@@ -134,7 +134,7 @@ namespace Branelor.NeuroTools.Sorting
                 if (!units.ContainsKey(clusterIndices[i]))
                 {
                     units[clusterIndices[i]] = new List<Spike>();
-                    rSpikeAvg[clusterIndices[i]] = new MathNet.Numerics.Statistics.RunningStatistics[spikeCutouts[i].Cutout.Length];
+                    rSpikeAvg[clusterIndices[i]] = new RunningStatistics[spikeCutouts[i].Cutout.Length];
                     for (int j = 0; j < rSpikeAvg[clusterIndices[i]].Length; j++)
                     {
                         rSpikeAvg[clusterIndices[i]][j] = new RunningStatistics();

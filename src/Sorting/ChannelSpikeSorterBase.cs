@@ -196,16 +196,16 @@ namespace Branelor.NeuroTools.Sorting
             // Stays -1 when no template exists; ties keep the first unit found in dictionary
             // enumeration order.
             int minInd = -1;
-            double minSum = double.MaxValue;
-            double sum;
+            double minDistance = double.MaxValue;
+            double distance;
             foreach (var unit in unitTemplates)
             {
                 // Euclidean distance over the whole cutout; the template and the cutout must be of
                 // equal length.
-                sum = MathNet.Numerics.Distance.Euclidean(spike.Cutout.Select(x => (double)x).ToArray(), unit.Value);
-                if (sum < minSum)
+                distance = Distance.Euclidean(spike.Cutout.Select(x => (double)x).ToArray(), unit.Value);
+                if (distance < minDistance)
                 {
-                    minSum = sum;
+                    minDistance = distance;
                     minInd = unit.Key;
                 }
             }
