@@ -264,32 +264,32 @@ namespace Branelor.NeuroTools
     /// <returns>Network Bursts when detected. Empty if no network burst finished detected.</returns>
     public List<NetworkBurst> AddBursts(Dictionary<int, List<Burst>> bursts)
     {
-      List<BurstWithId> bursts2 = CreateBurstsWithIds(bursts);
+      List<BurstWithId> burstsWithIds = CreateBurstsWithIds(bursts);
 
       // The pending ticks are appended after a fresh zero tick at time 0, and the new
       // differentials are applied on top of them, so a burst started in an earlier call can be
       // ended by its end edge in this call.
-      List<ChannelBurstActivity> simultaneous = MergeToSimultaneousBursts(PendingActivity, bursts2);
+      List<ChannelBurstActivity> simultaneous = MergeToSimultaneousBursts(PendingActivity, burstsWithIds);
       // The reference time is the newest activity tick, so the delay is measured from the latest
       // burst edge rather than the wall clock; with no ticks it is 0.
       var split = SplitOffActivityBeforeMinBurstDuration(simultaneous, simultaneous.LastOrDefault()?.Timestamp ?? 0);
       return ProcessAnalyzeableAndPendingBursts(split, simultaneous);
     }
 
-    private List<NetworkBurst> ProcessAnalyzeableAndPendingBursts((List<ChannelBurstActivity> Item1, List<ChannelBurstActivity> Item2) split, List<ChannelBurstActivity> simultaneous)
+    private List<NetworkBurst> ProcessAnalyzeableAndPendingBursts((List<ChannelBurstActivity> Analyzeable, List<ChannelBurstActivity> Pending) split, List<ChannelBurstActivity> simultaneous)
     {
-      List<List<ChannelBurstActivity>> overlapping = GetOverlappingBursts(split.Item1);
+      List<List<ChannelBurstActivity>> overlapping = GetOverlappingBursts(split.Analyzeable);
       List<NetworkBurst> result = ProcessOverlappingBursts(overlapping);
       // Remove old activities
-      if (split.Item1.Count > 0 && split.Item1.Last().ActiveCount > 0)
+      if (split.Analyzeable.Count > 0 && split.Analyzeable.Last().ActiveCount > 0)
       {
         // The last zero-activity tick marks where the open network burst began; everything after
         // it is kept so it can be detected again with more data.
-        int removeIndex = split.Item1.FindLastIndex(x => x.ActiveCount == 0);
-        if (removeIndex >= 0 && removeIndex < split.Item1.Count) // Overlapping burst found => drop all channel activity ticks before the last activity start tick
+        int removeIndex = split.Analyzeable.FindLastIndex(x => x.ActiveCount == 0);
+        if (removeIndex >= 0 && removeIndex < split.Analyzeable.Count) // Overlapping burst found => drop all channel activity ticks before the last activity start tick
         {
-          this.PendingActivity = split.Item1.Skip(removeIndex + 1).ToList();
-          this.PendingActivity.AddRange(split.Item2);
+          this.PendingActivity = split.Analyzeable.Skip(removeIndex + 1).ToList();
+          this.PendingActivity.AddRange(split.Pending);
         }
         else // no overlapping bursts found => all backlog data is kept
         {
@@ -302,7 +302,7 @@ namespace Branelor.NeuroTools
       {
         // The analyzeable part ended quiet, so every network burst in it is complete and only the
         // delayed tail stays pending.
-        this.PendingActivity = split.Item2;
+        this.PendingActivity = split.Pending;
       }
 
       // Events are raised only after PendingActivity has been updated, so handlers see the new
@@ -357,7 +357,7 @@ namespace Branelor.NeuroTools
       }
     }
 
-    private (List<ChannelBurstActivity>, List<ChannelBurstActivity>) SplitOffActivityBeforeMinBurstDuration(List<ChannelBurstActivity> simultaneous, long timeStamp)
+    private (List<ChannelBurstActivity> Analyzeable, List<ChannelBurstActivity> Pending) SplitOffActivityBeforeMinBurstDuration(List<ChannelBurstActivity> simultaneous, long timeStamp)
     {
       // A zero delay or no activity means everything can be analysed right away and nothing is
       // held back.
