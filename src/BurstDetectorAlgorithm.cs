@@ -494,11 +494,11 @@ namespace Branelor.NeuroTools
 
             public bool Finished { get; }
 
-            public DetectionConfig(DelegateTimestampHandler detectionHandler, List<long> timeStamps, List<Burst> burst, bool finished)
+            public DetectionConfig(DelegateTimestampHandler detectionHandler, List<long> timeStamps, List<Burst> bursts, bool finished)
             {
                 DetectionHandler = detectionHandler;
                 TimeStamps = timeStamps;
-                Bursts = burst;
+                Bursts = bursts;
                 Finished = finished;
             }
         }

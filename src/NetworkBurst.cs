@@ -94,14 +94,14 @@ namespace Branelor.NeuroTools
 
 		private double GetSpikeFrequency(int numberOfChannels)
 		{
-			double rtrn = 0;
+			double frequency = 0;
 			switch (SpikeCountMode) {
 				case NetworkBurstDetectorAlgorithm.enSpikeCountMode.NoSpikesExtracted:
-					rtrn = 0;
+					frequency = 0;
 					break;
 				case NetworkBurstDetectorAlgorithm.enSpikeCountMode.SpikesInParticipatingBursts:
 					if (Duration == 0 || SpikeCount <= 0 || ChannelActivities.Count == 0) {
-						rtrn = 0;
+						frequency = 0;
 					} else {
 						// Counts each channel's first spike in the burst: the channels active at
 						// the first moment plus every channel that newly joins at a later moment.
@@ -114,29 +114,29 @@ namespace Branelor.NeuroTools
 							spikeActivitySum += (ChannelActivities[i + 1].Timestamp - ChannelActivities[i].Timestamp) * ChannelActivities[i].ActiveCount;
 						}
 						if (spikeActivitySum == 0) {
-							rtrn = 0;
+							frequency = 0;
 						} else {
 							// Spikes beyond the first per channel, divided by active
 							// channel-seconds; e.g. SpikeCount 20, spikeSum 5, spikeActivitySum
 							// 500000 gives 15 / 0.5 = 30 Hz, never below 0.
-							rtrn = Math.Max(0, (SpikeCount - spikeSum) / (spikeActivitySum * 1e-6));
+							frequency = Math.Max(0, (SpikeCount - spikeSum) / (spikeActivitySum * 1e-6));
 						}
 					}
 					break;
 				case NetworkBurstDetectorAlgorithm.enSpikeCountMode.AllSpikesInDuration:
 					if (Duration == 0 || SpikeCount <= 0) {
-						rtrn = 0;
+						frequency = 0;
 					} else {
 						// Average rate per channel over the whole burst, e.g. 100 spikes, 10
 						// channels, 500000 µs gives 20 Hz.
-						rtrn = SpikeCount / (numberOfChannels * Duration * 1e-6);
+						frequency = SpikeCount / (numberOfChannels * Duration * 1e-6);
 					}
 					break;
 				default:
 					throw new ArgumentOutOfRangeException();
 			} /*end select*/
 
-			return rtrn;
+			return frequency;
 		} /*end GetSpikeFrequency*/
 
 
